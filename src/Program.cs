@@ -105,10 +105,9 @@ namespace lorleLio
                         scaleRatio = 1.0f;
                     }
 
-                    // The cast truncates toward zero, so a side can come out one pixel short of
-                    // the requested size.
-                    int newWidth = (int)((bitmap.Width) * scaleRatio);
-                    int newHeight = (int)((bitmap.Height) * scaleRatio);
+                    // Auf ganze Pixel runden, damit eine Seite den Zielrahmen ganz ausfüllt.
+                    int newWidth = (int)Math.Round((bitmap.Width) * scaleRatio);
+                    int newHeight = (int)Math.Round((bitmap.Height) * scaleRatio);
 
                     // Horizontal offset that centres the scaled image; when the image already
                     // fills the width, the margin is 0. With a requested width of 200 and a scaled

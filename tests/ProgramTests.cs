@@ -104,6 +104,15 @@ namespace lorleLio.Tests
                 AssertColour(Color.White, result, 74, 100);
                 AssertColour(Color.White, result, 100, 49);
             }
+
+            // 171 * 100 / 171 muss bis an den rechten Rand reichen, nicht einen Pixel davor enden.
+            Assert.Equal(0, Run(Serve("green.jpg", 171, 50, Color.FromArgb(0, 128, 0), ImageFormat.Jpeg), target, "100", "100"));
+            using (var result = new Bitmap(Path.Combine(target, "green.jpg")))
+            {
+                Assert.Equal(new Size(100, 100), result.Size);
+                Assert.Equal(ImageFormat.Jpeg, result.RawFormat);
+                Assert.True(result.GetPixel(99, 50).R < 128, "x = 99 ist weiß: " + result.GetPixel(99, 50));
+            }
         }
 
         [Fact]
