@@ -80,8 +80,8 @@ namespace lorleLio
 
             try
             {
-                // The file name is the last segment of the address.
-                string targetPath = Path.Combine(targetDir, Path.GetFileName(url));
+                // The file name is the last segment of the address's path, without query and trailing slash.
+                string targetPath = Path.Combine(targetDir, Path.GetFileName(uri.AbsolutePath.TrimEnd('/')));
 
                 if (!Directory.Exists(targetDir))
                     Directory.CreateDirectory(targetDir);

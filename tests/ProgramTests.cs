@@ -113,6 +113,11 @@ namespace lorleLio.Tests
                 Assert.Equal(ImageFormat.Jpeg, result.RawFormat);
                 Assert.True(result.GetPixel(99, 50).R < 128, "x = 99 ist weiß: " + result.GetPixel(99, 50));
             }
+
+            // Query und abschließender Schrägstrich gehören nicht zum Dateinamen.
+            Assert.Equal(0, Run(Serve("query.png", 40, 30, Color.Red, ImageFormat.Png) + "?v=2", target, "20", "20"));
+            Assert.Equal(0, Run(Serve("slash.png/", 40, 30, Color.Red, ImageFormat.Png), target, "20", "20"));
+            Assert.True(File.Exists(Path.Combine(target, "query.png")) && File.Exists(Path.Combine(target, "slash.png")));
         }
 
         [Fact]
