@@ -112,10 +112,10 @@ namespace lorleLio
                     // Horizontal offset that centres the scaled image; when the image already
                     // fills the width, the margin is 0. With a requested width of 200 and a scaled
                     // width of 150, the offset is 25.
-                    int smallerWxH = newWidth < width ? (width - newWidth) / 2 : 0;
+                    int offsetX = newWidth < width ? (width - newWidth) / 2 : 0;
                     // Vertical offset, worked out the same way from the height. A 200x150 image on
                     // a 200x200 canvas starts at y = 25.
-                    int largerWxH = newHeight < height ? (height - newHeight) / 2 : 0;
+                    int offsetY = newHeight < height ? (height - newHeight) / 2 : 0;
 
                     // Und nun zeichnen wir das Bild neu, speichern es und schließen alles.
                     using (Image newImage = new Bitmap(width, height))
@@ -127,7 +127,7 @@ namespace lorleLio
                             // The canvas is filled first so that the margins left by centring are
                             // white.
                             graphics.FillRectangle(whiteBg, 0, 0, newImage.Width, newImage.Height);
-                            graphics.DrawImage(bitmap, smallerWxH, largerWxH, newWidth, newHeight);
+                            graphics.DrawImage(bitmap, offsetX, offsetY, newWidth, newHeight);
                         }
                         // The file is saved in the format of the downloaded image.
                         newImage.Save(targetPath, bitmap.RawFormat);
