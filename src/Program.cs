@@ -64,7 +64,7 @@ namespace lorleLio
         static int Main(string[] args)
         {
             Uri uri;
-            string url, targetDir;
+            string targetDir;
             int width = 0, height = 0;
 
             // Short-circuit evaluation checks the argument count before any args element is read.
@@ -75,7 +75,6 @@ namespace lorleLio
                 return -1; // in diesem Fall ist eine Änderung erfoderlich
             }
 
-            url = args[0];
             targetDir = args[1];
 
             try
