@@ -105,8 +105,8 @@ namespace lorleLio
                     }
 
                     // Auf ganze Pixel runden, damit eine Seite den Zielrahmen ganz ausfüllt.
-                    int newWidth = (int)Math.Round((bitmap.Width) * scaleRatio);
-                    int newHeight = (int)Math.Round((bitmap.Height) * scaleRatio);
+                    int newWidth = (int)Math.Round(bitmap.Width * scaleRatio);
+                    int newHeight = (int)Math.Round(bitmap.Height * scaleRatio);
 
                     // Horizontal offset that centres the scaled image; when the image already
                     // fills the width, the margin is 0. With a requested width of 200 and a scaled
